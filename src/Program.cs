@@ -179,10 +179,11 @@ namespace EPrimeSocketDeviceTest
             Console.WriteLine("********************************");
             Console.WriteLine("Stopping...");
 
+            // The flag is set first, so the main loop ends on it once the socket is closed.
             // Closing the socket here is what releases a blocking Receive in the main loop.
             // Setting the flag alone would not be seen until more data arrived.
-            if (_socket != null) _socket.Close();
             _cancelRequested = true;
+            if (_socket != null) _socket.Close();
             // Cancelling keeps the process alive, so the main loop can finish and the sender can
             // reach its exit prompt.
             e.Cancel = true;
