@@ -127,6 +127,8 @@ namespace SocketTest.Tests
         }
 
         // The program at a pseudo-terminal, as a person would start it (see ../shared/notes.md).
+        // exec makes the program script's own child, so Ctrl+C reaches it and not a shell
+        // (such as dash when SHELL is unset) that would die of it.
         private sealed class Session : IDisposable
         {
             private readonly Process _process;
@@ -136,7 +138,7 @@ namespace SocketTest.Tests
 
             public Session()
             {
-                var startInfo = new ProcessStartInfo("script", new[] { "-qfec", "dotnet \"" + Dll + "\"", "/dev/null" })
+                var startInfo = new ProcessStartInfo("script", new[] { "-qfec", "exec dotnet \"" + Dll + "\"", "/dev/null" })
                 {
                     RedirectStandardInput = true,
                     RedirectStandardOutput = true,
