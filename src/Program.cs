@@ -82,10 +82,10 @@ namespace EPrimeSocketDeviceTest
             {
                 // The UDP sender binds its local port to the same number as the target port and
                 // connects to the target. Send then needs no endpoint.
-                client = new UdpClient(localEndpoint);
-                // ReuseAddress is set after the UdpClient has already bound to the port, so it
-                // does not affect that bind.
+                // ReuseAddress is set before the bind, so a receiver may hold the same port.
+                client = new UdpClient();
                 client.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                client.Client.Bind(localEndpoint);
                 // IPAddress.Parse throws on text that is not an address, and the tool stops there.
                 client.Connect(new IPEndPoint(IPAddress.Parse(rawIpAddress), port));
             }
@@ -135,7 +135,15 @@ namespace EPrimeSocketDeviceTest
                     }
                     else
                     {
-                        client.Send(data, data.Length);
+                        try
+                        {
+                            client.Send(data, data.Length);
+                        }
+                        catch (SocketException)
+                        {
+                            // A send fails once an earlier datagram was refused, as nothing
+                            // listened at the target yet. Sending goes on.
+                        }
                     }
 
                     i++;
@@ -149,8 +157,9 @@ namespace EPrimeSocketDeviceTest
                     try
                     {
                         // In receive mode, the counter i is reused as the byte count. A TCP peer
-                        // closing cleanly returns 0. A socket closed by Ctrl+C throws and is
-                        // mapped to 0 too, so nothing is printed and the loop ends on the flag.
+                        // closing cleanly returns 0 and a reset throws; either ends a TCP receiver.
+                        // A socket closed by Ctrl+C throws and is mapped to 0 too, so nothing is
+                        // printed and the loop ends on the flag.
                         i = _socket.Receive(buffer);
                     }
                     catch(SocketException)
@@ -163,6 +172,7 @@ namespace EPrimeSocketDeviceTest
                         var result = Encoding.ASCII.GetString(buffer, 0, i);
                         Console.WriteLine("Data received: " + result);
                     }                    
+                    else if (protocolType == ProtocolType.Tcp) { _cancelRequested = true; }
                 }
             }
 

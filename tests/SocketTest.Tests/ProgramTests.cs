@@ -50,6 +50,26 @@ namespace SocketTest.Tests
         }
 
         [Fact]
+        public void TcpReceiveStopsWhenTheClientLeaves()
+        {
+            const int port = 47105;
+            using (var program = new Session())
+            {
+                program.Answer("Send ('s') or Receive ('r')?", "r");
+                program.Answer("TCP ('t') or UDP ('u')?", "t");
+                program.Answer("Port number?", port + "\n");
+                program.WaitFor("TCP socket is waiting for a client...");
+                using (var client = new TcpClient())
+                {
+                    client.Connect(IPAddress.Loopback, port);
+                    client.Client.Send(Encoding.ASCII.GetBytes("Bye"));
+                    program.WaitFor("Data received: Bye");
+                }
+                Assert.Equal(0, program.ExitCode());
+            }
+        }
+
+        [Fact]
         public void TcpSendWritesTestLinesUntilTheClientLeaves()
         {
             const int port = 47102;
@@ -102,9 +122,13 @@ namespace SocketTest.Tests
             const int port = 47104;
             // The sender holds the port, so its datagrams are read on loopback with a raw socket.
             using (var raw = new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Udp))
+            using (var receiver = new UdpClient())
             using (var program = new Session())
             {
                 raw.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+                // A receiver that shares the port does not keep the sender from binding it.
+                receiver.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                receiver.Client.Bind(new IPEndPoint(IPAddress.Any, port));
                 raw.ReceiveTimeout = (int)Timeout.TotalMilliseconds;
                 program.Answer("Send ('s') or Receive ('r')?", "s");
                 program.Answer("TCP ('t') or UDP ('u')?", "u");
